@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.ServiceProcess;
 using InstallHelper;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
@@ -12,6 +13,7 @@ public class CustomActionTests : IDisposable
     private const string kUninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
     private const string kUninstallKeyX86 = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\";
     private const string kBundleUpgradeCode = "{B14FF264-33E0-4CF6-8FB3-5E9566F101A9}";
+    private const string kDriverKey = @"SYSTEM\CurrentControlSet\Services\vstor2-mntapi20-shared";
     private readonly string m_Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
     public void Dispose()
@@ -134,5 +136,46 @@ public class CustomActionTests : IDisposable
             Registry.LocalMachine.DeleteSubKeyTree(kUninstallKey + other, false);
             Registry.LocalMachine.DeleteSubKeyTree(kUninstallKeyX86 + other, false);
         }
+    }
+
+    [Fact]
+    public void PortalCredentialIsVerifiedInANewTempFolder()
+    {
+        Session session = NewSession("PORTAL_ADDRESS", "portal.example.com", "PORTAL_USER", "user", "PORTAL_PASSWORD", "secret");
+
+        Assert.Equal(ActionResult.Success, CustomActions.ValidatePortalCredential(session));
+        Assert.Equal("true", session["PORTAL_VERIFIED"]);
+        string config = session["BUAGENTCFG"];
+        Assert.EndsWith("\\buagent.cfg", config);
+        string folder = config.Substring(0, config.Length - "\\buagent.cfg".Length);
+        Assert.Equal(Path.GetFullPath(Path.GetTempPath()).TrimEnd('/'), Path.GetDirectoryName(folder));
+        Assert.True(File.Exists(Path.Combine(folder, "global.vvc")));
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void VDDKDriverIsStoppedWhenRunning()
+    {
+        Assert.Equal(ActionResult.Success, CustomActions.CheckForVDDKReadiness(NewSession()));
+
+        using (RegistryKey driver = Registry.LocalMachine.CreateSubKey(kDriverKey))
+        {
+            driver.SetValue("Type", 1, RegistryValueKind.DWord);
+        }
+        try
+        {
+            Assert.Equal(ActionResult.Success, CustomActions.CheckForVDDKReadiness(NewSession()));
+            Assert.Equal(ServiceControllerStatus.Stopped, new ServiceController("vstor2-mntapi20-shared").Status);
+        }
+        finally
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(kDriverKey, false);
+        }
+    }
+
+    [Fact]
+    public void VDDKIsFullyUninstalledWithNoDriver()
+    {
+        Assert.Equal(ActionResult.Success, CustomActions.DidVDDKFullyUninstall(NewSession()));
     }
 }
