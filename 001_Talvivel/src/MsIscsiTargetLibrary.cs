@@ -824,8 +824,9 @@ namespace IscsiSoftwareTargetManagement
             string condition = Utility.MakeQueryCondition(new KeyValuePair<string, string>("ID", "435"));
             SelectQuery query = new SelectQuery("Win32_ServerFeature", condition);
             ManagementObjectSearcher collectionSearcher = Utility.MakeSearcher(query);
-            // This changes the namespace on the shared cached scope, not a private copy, so every
-            // later query made through Utility runs against Root\CIMV2 instead of root\wmi.
+            // The namespace is changed on a private copy of the scope, so the scope that Utility
+            // caches for every later query stays on root\wmi.
+            collectionSearcher.Scope = collectionSearcher.Scope.Clone();
             collectionSearcher.Scope.Path.NamespacePath = "Root\\CIMV2";
             ManagementObjectCollection OSManage = collectionSearcher.Get();
             // Count on a searcher result runs the enumeration once before this comparison.
