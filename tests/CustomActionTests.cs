@@ -130,6 +130,11 @@ public class CustomActionTests : IDisposable
             }
             Assert.False(Directory.Exists(m_Folder));
             Assert.Null(Registry.LocalMachine.OpenSubKey(@"Software\Talvivel\InfoStage\Agent"));
+
+            // The installer may have removed the folder already: the agent's registry root still goes.
+            Registry.LocalMachine.CreateSubKey(@"Software\Talvivel\InfoStage\Agent").Close();
+            Assert.Equal(ActionResult.Success, CleanUp.UninstallCleanup(NewSession("CustomActionData", "AGENTDIR=" + m_Folder)));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(@"Software\Talvivel\InfoStage\Agent"));
         }
         finally
         {

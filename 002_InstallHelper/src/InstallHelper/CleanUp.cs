@@ -88,8 +88,12 @@ namespace InstallHelper
             try
             {
                 // Reads deferred CustomActionData, so this must run as a deferred action with
-                // AGENTDIR passed in; a failure here stops the registry step below.
+                // AGENTDIR passed in; a folder already removed is passed over, any other failure
+                // here stops the registry step below.
                 Directory.Delete(session.CustomActionData["AGENTDIR"], true);
+            }
+            catch (DirectoryNotFoundException)
+            {
             }
             catch(Exception ex)
             {
