@@ -57,6 +57,11 @@ public class IscsiTargetTests : IDisposable
         Assert.NotEqual(disk.Wtd(), fromFile.Wtd());
         Assert.Equal(fromFile.Wtd(), m_Disks.GetDiskByDevicePath(existing).Wtd());
 
+        // A backslash, as in every Windows path, is escaped in the query like a quote.
+        string windowsPath = m_Folder + "\\" + Path.GetRandomFileName();
+        Assert.Equal(windowsPath, m_Disks.CreateNewVirtualDisk(windowsPath, 1).DevicePath());
+        Assert.True(m_Disks.GetDiskByDevicePath(windowsPath).Remove());
+
         Assert.True(disk.Remove());
         Assert.Null(m_Disks.GetDiskByWTD(disk.Wtd()));
         Assert.True(fromFile.Remove());

@@ -883,9 +883,10 @@ namespace IscsiSoftwareTargetManagement
         {
             if (!string.IsNullOrEmpty(condition.Key) && !string.IsNullOrEmpty(condition.Value))
             {
-                // A single quote in the value is escaped with a backslash so it cannot end the WQL
-                // string early; for example O'Brien becomes HostName='O\'Brien'.
-                return string.Format(CultureInfo.InvariantCulture, "{0}='{1}'", condition.Key, condition.Value.Replace("'", "\\'"));
+                // A backslash or single quote in the value is escaped with a backslash so it cannot
+                // end the WQL string early; for example O'Brien becomes HostName='O\'Brien' and
+                // C:\disk.vhd becomes DevicePath='C:\\disk.vhd'.
+                return string.Format(CultureInfo.InvariantCulture, "{0}='{1}'", condition.Key, condition.Value.Replace("\\", "\\\\").Replace("'", "\\'"));
             }
             // An empty key or value yields an empty condition, and a SelectQuery with an empty
             // condition matches every instance of the class, so a null or empty target name
@@ -906,7 +907,7 @@ namespace IscsiSoftwareTargetManagement
                     }
                     // Each clause gets a leading space, and later ones are joined with " AND"; two
                     // pairs A=x and B=y give " A='x' AND B='y'".
-                    builder.AppendFormat(CultureInfo.InvariantCulture, " {0}='{1}'", condition.Key, condition.Value.Replace("'", "\\'"));
+                    builder.AppendFormat(CultureInfo.InvariantCulture, " {0}='{1}'", condition.Key, condition.Value.Replace("\\", "\\\\").Replace("'", "\\'"));
                 }
             }
             return builder.ToString();

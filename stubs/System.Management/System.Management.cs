@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace System.Management
 {
@@ -182,7 +183,7 @@ namespace System.Management
         private static bool Has(ManagementObject o, string className, string property, object value) =>
             Same(o.ClassName, className) && Equals(o[property], value);
 
-        /// <summary>The condition is empty or Key='Value', with \' for a quote in the value.</summary>
+        /// <summary>The condition is empty or Key='Value', where a backslash escapes the character after it.</summary>
         internal static List<ManagementObject> Select(string ns, string className, string condition)
         {
             lock (s_Objects)
@@ -197,7 +198,7 @@ namespace System.Management
                     {
                         throw new ArgumentException("Invalid query condition: " + condition);
                     }
-                    value = value.Substring(1, value.Length - 2).Replace("\\'", "'");
+                    value = Regex.Replace(value.Substring(1, value.Length - 2), @"\\(.)", "$1");
                     found = found.Where(o => Same(Convert.ToString(o[key], CultureInfo.InvariantCulture), value));
                 }
                 return found.ToList();
