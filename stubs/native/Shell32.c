@@ -3,9 +3,9 @@
 #include <stdint.h>
 #include <stdio.h>
 
-void SHChangeNotify(uint64_t eventId, uint64_t flags, void *item1, void *item2)
+void SHChangeNotify(int32_t eventId, uint32_t flags, void *item1, void *item2)
 {
-    printf("SHChangeNotify: event 0x%08llx, flags 0x%llx, items %p %p\n",
-           (unsigned long long)eventId, (unsigned long long)flags, item1, item2);
+    printf("SHChangeNotify: event 0x%08x, flags 0x%x, items %p %p\n",
+           (unsigned)eventId, (unsigned)flags, item1, item2);
     fflush(stdout);
 }

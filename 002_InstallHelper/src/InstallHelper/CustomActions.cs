@@ -17,13 +17,13 @@ namespace InstallHelper
     {
 
         [DllImport("Shell32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern void SHChangeNotify(ulong wEventId, ulong uFlags, IntPtr dwItem1, IntPtr dwItem2);
+        public static extern void SHChangeNotify(int wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
 
         /// <summary>
         /// Tells the shell that file associations changed, so icons refresh.
         /// </summary>
-        private static ulong SHCNE_ASSOCCHANGED = 0x08000000; // from winapi
-        private static ulong SHCNF_IDLIST = 0;   // from winapi
+        private static int SHCNE_ASSOCCHANGED = 0x08000000; // from winapi
+        private static uint SHCNF_IDLIST = 0;   // from winapi
 
         private static string kVDDKDriverName = "vstor2-mntapi20-shared";
 
