@@ -79,6 +79,7 @@ public class IscsiTargetTests : IDisposable
         Assert.True(target.AddDiskByDiskWtd(second.Wtd()));
         Assert.Equal(2, target.Disks().count());
         Assert.False(target.AddDiskByDevicePath(NewPath()));
+        Assert.False(target.AddDiskByDevicePath(firstPath));
 
         Assert.True(target.UnmapDisk(firstPath));
         Assert.Equal(second.Wtd(), target.Disks().Get(0).Wtd());

@@ -152,9 +152,7 @@ namespace IscsiSoftwareTargetManagement
                 uint deviceWtd = disk.Wtd();
 
                 // Map the disk.
-                AddDiskByDiskWtd(deviceWtd);
-
-                return true;
+                return AddDiskByDiskWtd(deviceWtd);
             }
             catch
             {
