@@ -82,6 +82,7 @@ public class IscsiTargetTests : IDisposable
         Assert.False(target.AddDiskByDevicePath(firstPath));
 
         Assert.True(target.UnmapDisk(firstPath));
+        Assert.False(target.UnmapDisk(firstPath));
         Assert.Equal(second.Wtd(), target.Disks().Get(0).Wtd());
         Assert.True(target.UnmapDisk(second.Wtd()));
         Assert.Equal(0, m_Targets.GetTargetByName(target.Name()).Disks().count());

@@ -254,9 +254,7 @@ namespace IscsiSoftwareTargetManagement
                 uint deviceWtd = disk.Wtd();
 
                 // Unmap the disk.
-                UnmapDisk(deviceWtd);
-
-                return true;
+                return UnmapDisk(deviceWtd);
             }
             catch
             {
