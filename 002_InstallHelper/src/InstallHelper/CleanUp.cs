@@ -28,40 +28,42 @@ namespace InstallHelper
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(subKeyRoot, true);
-                var subKeys = key.GetSubKeyNames();
-                session.Log("Found {0} sub keys", subKeys.Length);
-
-                // find sub keys with matching Bundle Upgrade Code
-                foreach (var subKey in subKeys)
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKeyRoot, true))
                 {
-                    session.Log("Checking sub key {0}", subKey);
-                    RegistryKey subKeyReg = key.OpenSubKey(subKey);
-                    if (subKeyReg == null)
-                    {
-                        continue;
-                    }
-                    // Entries without a REG_MULTI_SZ value yield null here and are skipped.
-                    var upgradeCodes = subKeyReg.GetValue("BundleUpgradeCode") as string[];
-                    subKeyReg.Close();
+                    var subKeys = key.GetSubKeyNames();
+                    session.Log("Found {0} sub keys", subKeys.Length);
 
-                    if (upgradeCodes == null) // no BundleUpgradeCode, skip
+                    // find sub keys with matching Bundle Upgrade Code
+                    foreach (var subKey in subKeys)
                     {
-                        continue;
-                    }
-
-                    foreach (var id in upgradeCodes) // check for matching BundleUpgradeCode, if found, delete it
-                    {
-                        session.Log("Found BundleUpgradeCode = {0}", id);
-
-                        if (String.Compare(BundleUpgradeCode, id, true) == 0)
+                        session.Log("Checking sub key {0}", subKey);
+                        RegistryKey subKeyReg = key.OpenSubKey(subKey);
+                        if (subKeyReg == null)
                         {
-                            session.Log("Delete sub key {0}", subKey);
-                            // Deleting while iterating is fine because subKeys is a snapshot
-                            // array; break stops the check after the first match in this entry.
-                            key.DeleteSubKeyTree(subKey, false);
+                            continue;
+                        }
+                        // Entries without a REG_MULTI_SZ value yield null here and are skipped.
+                        var upgradeCodes = subKeyReg.GetValue("BundleUpgradeCode") as string[];
+                        subKeyReg.Close();
 
-                            break;
+                        if (upgradeCodes == null) // no BundleUpgradeCode, skip
+                        {
+                            continue;
+                        }
+
+                        foreach (var id in upgradeCodes) // check for matching BundleUpgradeCode, if found, delete it
+                        {
+                            session.Log("Found BundleUpgradeCode = {0}", id);
+
+                            if (String.Compare(BundleUpgradeCode, id, true) == 0)
+                            {
+                                session.Log("Delete sub key {0}", subKey);
+                                // Deleting while iterating is fine because subKeys is a snapshot
+                                // array; break stops the check after the first match in this entry.
+                                key.DeleteSubKeyTree(subKey, false);
+
+                                break;
+                            }
                         }
                     }
                 }
