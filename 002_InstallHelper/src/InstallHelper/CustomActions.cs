@@ -223,9 +223,17 @@ namespace InstallHelper
             if (!string.IsNullOrEmpty(installDir))
             {
                 DirectoryInfo info;
-                info = new DirectoryInfo(installDir);
+                try
+                {
+                    info = new DirectoryInfo(installDir);
+                }
+                catch (Exception)
+                {
+                    // A path the system can't take, such as one with invalid characters, is invalid.
+                    info = null;
+                }
                 // A drive root such as C:\ has no Parent, so it is rejected as an install folder.
-                if (info.Parent != null)
+                if (info?.Parent != null)
                 {
                     session["WIXUI_INSTALLDIR_VALID"] = "1"; // valid
 
