@@ -433,8 +433,11 @@ namespace IscsiSoftwareTargetManagement
                 // Get the corresponding Disk object.
                 IscsiVirtualDisk disk = diskManager.GetDiskByWTD(diskWtd);
 
-                // Add the disk to our local list.
-                this.m_Disks.Add(disk);
+                // Add the disk to our local list, unless its lookup failed.
+                if (disk != null)
+                {
+                    this.m_Disks.Add(disk);
+                }
             }
         }
 
