@@ -187,7 +187,7 @@ namespace InstallHelper
 
         private static bool IsProcessRunning(string processName)
         {
-            return Process.GetProcessesByName(processName).Length > 0 ? true : false;
+            return Process.GetProcessesByName(processName).Length > 0;
         }
         
         [CustomAction]
