@@ -318,9 +318,9 @@ namespace InstallHelper
             session.Log("Checking if VDDK is fully uninstalled...");
             // The driver is a kernel device, so it is listed by GetDevices and not by GetServices.
             ServiceController[] svcs = ServiceController.GetDevices();
-            var multipath = svcs.FirstOrDefault(d => d.ServiceName == kVDDKDriverName);
+            var vddkDriver = svcs.FirstOrDefault(d => d.ServiceName == kVDDKDriverName);
 
-            if(multipath != null)
+            if(vddkDriver != null)
             {
                 session.Log("VDDK driver is still found. A reboot is needed.");
                 MessageBox.Show(new Form { TopMost = true }, "A driver was not fully removed. Please restart the server to finish the uninstallation.",
