@@ -441,7 +441,7 @@ namespace IscsiSoftwareTargetManagement
             }
         }
 
-        #region IIScsiTargetOperatorInterface
+        #region IIscsiSoftwareTarget
 
         public IscsiVirtualDiskCollection Disks()
         {
@@ -466,7 +466,7 @@ namespace IscsiSoftwareTargetManagement
     [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
     public class IscsiSoftwareTargetCollection : List<IscsiSoftwareTarget>, IIscsiSoftwareTargetCollection
     {
-        #region IIScsiTargetCollectionInterface
+        #region IIscsiSoftwareTargetCollection
 
         public int count()
         {
@@ -493,7 +493,7 @@ namespace IscsiSoftwareTargetManagement
     [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
     public class IscsiSoftwareTargetManager : IIscsiSoftwareTargetManager
     {
-        #region IIScsiTargetManagerInterface
+        #region IIscsiSoftwareTargetManager
 
         public IscsiSoftwareTargetCollection GetAllTargets()
         {
@@ -670,7 +670,7 @@ namespace IscsiSoftwareTargetManagement
             this.m_SerialNumber = Utility.GetValueOrDefault<string>(diskObject, kSerialNumberParameter);
         }
 
-        #region IIScsiTargetInterface
+        #region IIscsiVirtualDisk
 
         public string DevicePath()
         {
@@ -693,7 +693,7 @@ namespace IscsiSoftwareTargetManagement
     [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
     public class IscsiVirtualDiskCollection : List<IscsiVirtualDisk>, IIscsiVirtualDiskCollection
     {
-        #region IIScsiTargetCollectionInterface
+        #region IIscsiVirtualDiskCollection
 
         public int count()
         {
