@@ -827,9 +827,9 @@ namespace IscsiSoftwareTargetManagement
             // caches for every later query stays on root\wmi.
             collectionSearcher.Scope = collectionSearcher.Scope.Clone();
             collectionSearcher.Scope.Path.NamespacePath = "Root\\CIMV2";
-            ManagementObjectCollection OSManage = collectionSearcher.Get();
+            ManagementObjectCollection features = collectionSearcher.Get();
             // Count on a searcher result runs the enumeration once before this comparison.
-            check = (OSManage.Count != 0);
+            check = (features.Count != 0);
             }
             catch
             {
@@ -925,12 +925,12 @@ namespace IscsiSoftwareTargetManagement
             return new ManagementClass(ManagementScope(), new ManagementPath(className), null);
         }
 
-        public static ManagementObject SingleOrThrow(ManagementObjectCollection colection)
+        public static ManagementObject SingleOrThrow(ManagementObjectCollection collection)
         {
-            ManagementObjectCollection.ManagementObjectEnumerator enumerator = colection.GetEnumerator();
+            ManagementObjectCollection.ManagementObjectEnumerator enumerator = collection.GetEnumerator();
             // Both zero matches and more than one match throw, so callers only ever act on exactly
             // one WMI object.
-            if ((colection.Count == kSingle) && enumerator.MoveNext())
+            if ((collection.Count == kSingle) && enumerator.MoveNext())
             {
                 return enumerator.Current as ManagementObject;
             }
